@@ -1,4 +1,5 @@
 using System;
+using System.Diagnostics;
 using System.IO;
 using System.Reflection;
 
@@ -18,13 +19,28 @@ namespace VelroVel.WRC.Lib
 
         #region Methods
 
+        /// <summary>
+        /// Writes the exception's message, with the source file, line, type and method where it
+        /// was thrown (or, when it never was, where it is logged from).
+        /// </summary>
         public static void WriteLine(Exception ex)
         {
+            if (instance == null)
+                instance = new Log();
+
+            // The deepest frame with a source file, else the top one, else (never thrown) the caller.
+            StackFrame[] frames = new StackTrace(ex, true).GetFrames() ?? new StackFrame[0];
+            StackFrame frame = Array.Find(frames, f => f.GetFileName() != null) ?? (frames.Length > 0 ? frames[0] : new StackFrame(1, true));
+            MethodBase method = frame.GetMethod();
+            string typeName = method != null && method.DeclaringType != null ? method.DeclaringType.FullName : string.Empty;
+            string methodName = method != null ? method.Name : string.Empty;
+
+            instance.WriteEntry(ex.Message, frame.GetFileName(), frame.GetFileLineNumber().ToString(), typeName, methodName);
         }
 
         private Log()
         {
-            string codeBase = Assembly.GetExecutingAssembly().GetName().CodeBase.Replace("file:///",string.Empty);
+            string codeBase = new Uri(Assembly.GetExecutingAssembly().GetName().CodeBase).LocalPath;
             string directory = Path.GetDirectoryName(codeBase);
             string fileName = Path.GetFileNameWithoutExtension(codeBase);
 

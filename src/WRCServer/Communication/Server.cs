@@ -391,6 +391,43 @@ namespace VelroVel.WRC.WRCServer.Communication
 			return name == "RESPONSE_ERROR";
 		}
 		#endregion
+		#region Command Names
+		/// <summary>
+		/// Names of the commands that Manager executes, as the factory below sends them
+		/// </summary>
+		public const string CommandPing = "PING";
+		public const string CommandSetVolume = "SET_VOLUME";
+		public const string CommandGetVolume = "GET_VOLUME";
+		public const string CommandSetPan = "SET_PANNING";
+		public const string CommandGetPan = "GET_PANNING";
+		public const string CommandSetEqData = "SET_EQ_DATA";
+		public const string CommandGetEqData = "GET_EQ_DATA";
+		public const string CommandSetRepeat = "SET_REPEAT";
+		public const string CommandGetRepeat = "GET_REPEAT";
+		public const string CommandSetShuffle = "SET_SHUFFLE";
+		public const string CommandGetShuffle = "GET_SHUFFLE";
+		public const string CommandGetPreviousTrack = "PREVIOUS_TRACK";
+		public const string CommandGetNextTrack = "NEXT_TRACK";
+		public const string CommandGetPlay = "PLAY";
+		public const string CommandGetPause = "PAUSE";
+		public const string CommandGetStop = "STOP";
+		public const string CommandSetEqShow = "TOGGLE_EQ";
+		public const string CommandSetPlaylistShow = "TOGGLE_PLAYLIST";
+		public const string CommandGetQuit = "CLOSE_WINAMP";
+		public const string CommandVolumeUp = "VOLUME_UP";
+		public const string CommandVolumeDown = "VOLUME_DOWN";
+		public const string CommandGetCurrentPlaylist = "GET_CURRENT_PLAYLIST";
+		public const string CommandSetPlaylistPos = "SET_PLAYLIST_POS";
+		public const string CommandGetPlaylistPos = "GET_PLAYLIST_POS";
+		public const string CommandGetPlaying = "GET_PLAYING";
+		public const string CommandGetSetPosition = "SET_POSITION";
+		public const string CommandGetCurrentTrackInfo = "GET_CURRENT_TRACK_INFO";
+		public const string CommandGetCurrentTrackTitle = "GET_CURRENT_TRACK_TITLE";
+		public const string CommandGetCurrentTrackDetails = "GET_CURRENT_TRACK_DETAILS";
+		public const string CommandGetCurrentPlaylistInfo = "GET_CURRENT_PLAYLIST_INFO";
+		public const string CommandGetPlaylists = "GET_PLAYLISTS";
+		public const string CommandChangePlaylist = "CHANGE_PLAYLIST";
+		#endregion
 		#region Static Fields And Properties
 		private static byte[] emptyArray = new byte[0];
 		public static byte[] EmptyData { get {return emptyArray;} }

@@ -32,7 +32,7 @@ namespace VelroVel.WRC.WRCServer.Forms
 		{
 			InitializeComponent();
 
-			this.Icon = MainResources.Icons["wrc.ico"];
+			this.Icon = MainResources.Images["wrc.ico"];
 
 			// The entry is changed in place and only on OK, so Cancel leaves it untouched.
 			_entry = entry;
