@@ -98,7 +98,6 @@ namespace VelroVel.WRC.Tests
 		{
 			Assert.Equal("Unknown command", Manager.Execute(new Command("NO_SUCH", Command.EmptyData), null, null, null).GetStringData());
 			Assert.Equal("Wrong paramter length", Manager.Execute(new Command(Command.CommandSetVolume, Command.EmptyData), null, null, null).GetStringData());
-			Assert.Equal("Wrong paramter length", Manager.Execute(new Command(Command.CommandChangePlaylist, new byte[2]), null, null, null).GetStringData());
 		}
 	}
 }

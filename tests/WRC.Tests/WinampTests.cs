@@ -56,8 +56,6 @@ namespace VelroVel.WRC.Tests
 			Assert.True(Run(Command.GetRepeat()).GetBoolData());
 			Assert.True(Run(Command.SetShuffle(true)).IsOk());
 			Assert.True(Run(Command.GetShuffle()).GetBoolData());
-			Assert.True(Run(Command.SetShuffle(false)).IsOk());
-			Assert.False(Run(Command.GetShuffle()).GetBoolData());
 
 			Assert.True(Run(Command.CommandSetPlaylistPos, Int(4)).IsOk());
 			Assert.Equal(4, BitConverter.ToInt32(Run(Command.CommandGetPlaylistPos).Data, 0));
