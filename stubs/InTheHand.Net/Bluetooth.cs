@@ -81,6 +81,11 @@ namespace InTheHand.Net.Sockets
 			_client = client;
 		}
 
+		public bool Connected
+		{
+			get { return _client.Connected; }
+		}
+
 		public NetworkStream GetStream()
 		{
 			return _client.GetStream();

@@ -29,6 +29,7 @@ namespace VelroVel.WRC.Tests
 					catch (SocketException) { if (i == 50) throw; Thread.Sleep(100); }
 				}
 				_tcp.ReceiveTimeout = 10000;
+				_tcp.NoDelay = true;
 				_ns = _tcp.GetStream();
 				Assert.True(Receive().IsOk());
 			}
@@ -85,7 +86,8 @@ namespace VelroVel.WRC.Tests
 
 		/// <summary>
 		/// Greeting, a command answered through CommandReceived with its nested commands, a
-		/// broken header answered with RESPONSE_ERROR, then DISCONNECT and stop.
+		/// header that comes in two pieces, a broken header answered with RESPONSE_ERROR, then
+		/// DISCONNECT, and stop while a client waits idle.
 		/// </summary>
 		static void Exchange(Server server, int port)
 		{
@@ -110,13 +112,25 @@ namespace VelroVel.WRC.Tests
 					Assert.Equal("got SET_VOLUME", client.Receive().GetStringData());
 					Assert.Equal(42, client.Receive().GetByteData());
 
-					client.SendRaw(new byte[] { 1, 0, 0, 0, 5 });
+					client.SendRaw(new byte[] { 7, 0, 0, 0, 4 });
+					Thread.Sleep(200);
+					client.SendRaw(new byte[] { 0, 0, 0, 0, 0, 0, 0, (byte)'P', (byte)'I', (byte)'N', (byte)'G' });
+					Assert.Equal("got PING", client.Receive().GetStringData());
+					client.Receive();
+
+					client.SendRaw(new byte[] { 7, 0, 0, 0, 255, 255, 255, 255, 0, 0, 0, 0 });
 					Command error = client.Receive();
 					Assert.True(error.IsError());
-					Assert.Equal("Error reading header", error.GetStringData());
+					Assert.Equal("Wrong length", error.GetStringData());
 
 					client.Send(new Command("DISCONNECT", Command.EmptyData));
 					Assert.True(disconnected.WaitOne(5000));
+				}
+				using (Client idle = new Client(port))
+				{
+					Thread stop = new Thread(delegate() { server.Stop(); });
+					stop.Start();
+					Assert.True(stop.Join(5000));
 				}
 			}
 			finally

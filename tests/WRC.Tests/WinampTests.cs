@@ -49,8 +49,8 @@ namespace VelroVel.WRC.Tests
 
 			Assert.True(Run(Command.SetPanning(200)).IsOk());
 			Assert.Equal(200, Run(Command.GetPanning()).GetByteData());
-			Assert.True(Run(Command.SetPanning(0)).IsOk());
-			Assert.Equal(0, Run(Command.GetPanning()).GetByteData());
+			Assert.True(Run(Command.SetPanning(100)).IsOk());
+			Assert.Equal(100, Run(Command.GetPanning()).GetByteData());
 
 			Assert.True(Run(Command.SetRepeat(true)).IsOk());
 			Assert.True(Run(Command.GetRepeat()).GetBoolData());

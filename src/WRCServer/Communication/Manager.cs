@@ -148,9 +148,8 @@ namespace VelroVel.WRC.WRCServer.Communication
 			if (Winamp.SendIpc(IpcConstants.IPC_SETPANNING, -666, ref pos))
 			{
 				// Convert int, (min-127 to +127 according to IPC_SETPANNING), to a byte (range 0-255 according to PROTOCOL.TXT)
-				pos = pos < 0 ? pos + 127 : pos + 128;
-				// This is not the exact inverse of SetPan: -127 -> 0, -1 -> 126, 0 -> 128, 127 ->
-				// 255. Byte 127 is never returned, and setting 1 reads back as 0.
+				// The inverse of SetPan: -127 -> 1, -1 -> 127, 0 -> 128, 127 -> 255.
+				pos = pos + 128;
 				byte data = Convert.ToByte(pos);
 				return Command.ResponseOk(Command.MakeData(data));
 			}

@@ -59,9 +59,11 @@ namespace VelroVel.WRC.WRCServer.Communication
 		{
 			if (!listen) { // if not begin listening - start server thread function
 				try {
+					listen = true;
 					thSrv = new Thread(ListenerProc);
 					thSrv.Start();
 				} catch (Exception ex) {
+					listen = false;
 					Lib.Log.WriteLine(ex);
 					return false;
 				}
@@ -92,9 +94,9 @@ namespace VelroVel.WRC.WRCServer.Communication
 		protected Command ReadCommand(NetworkStream ns, ref int sess)
 		{
 			const int headerLen = 4 + 4 + 4;
-			byte[] buffer = new byte[headerLen];
-			int maxLen = buffer.Length;
-			int count = ns.Read(buffer, 0, maxLen);
+			byte[] buffer = ReadBytes(ns, headerLen);
+			int maxLen = headerLen;
+			int count = buffer.Length;
 			if (count != maxLen) throw new PackageException("Error reading header");
 			int session = BitConverter.ToInt32(buffer, 0);
 			if (sess != -1 && sess != session) throw new PackageException("Wrong session");
@@ -218,7 +220,6 @@ namespace VelroVel.WRC.WRCServer.Communication
 
 					// start it
 					blListener.Start();
-					listen = true;
 
 					while (listen) {
 						if (blListener.Pending()) {
@@ -226,18 +227,19 @@ namespace VelroVel.WRC.WRCServer.Communication
 							try {
 								blClient = blListener.AcceptBluetoothClient();
 								NetworkStream ns = blClient.GetStream();
+								ns.ReadTimeout = loghestWaitMs;
 								WriteCommand(ns, -1, Command.ResponseOk());
 
 								if (_clientConnected != null)
 									_clientConnected(this, EventArgs.Empty);
 
 								int notSessionCount = 0;
+								int session = -1;
 								// loop until listening
 								while (listen) {
 									// read command
 
 									try {
-										int session = -1;
 										Command cmd = ReadCommand(ns, ref session);
 										notSessionCount = 0; // reset counter
 
@@ -260,7 +262,8 @@ namespace VelroVel.WRC.WRCServer.Communication
 											}
 										}
 									} catch (System.IO.IOException) {
-										// we get timeout here
+										// we get timeout here; a broken connection closes the client
+										if (!blClient.Connected) throw;
 									} catch (PackageException ex) {
 										WriteCommand(ns, -1, Command.ResponseError(ex.Message));
 										// if command packet corupted,
@@ -643,7 +646,6 @@ namespace VelroVel.WRC.WRCServer.Communication
 					tcpListener = new TcpListener(addr, port);
 					// start TCP listener
 					tcpListener.Start();
-					listen = true;
 
 					while (listen) {
 						// 'async' waiting connection
@@ -658,10 +660,10 @@ namespace VelroVel.WRC.WRCServer.Communication
 									_clientConnected(this, EventArgs.Empty);
 
 								int notSessionCount = 0;
+								int session = -1;
 								// loop until listening will stop or client close connection
 								while (listen) {
 									try {
-										int session = -1;
 										Command cmd = ReadCommand(ns, ref session);
 										notSessionCount = 0; // reset counter
 
@@ -684,7 +686,8 @@ namespace VelroVel.WRC.WRCServer.Communication
 											}
 										}
 									} catch (System.IO.IOException) {
-										// we get timeout here
+										// we get timeout here; a broken connection closes the client
+										if (!tcpClient.Connected) throw;
 									} catch (PackageException ex) {
 										WriteCommand(ns, -1, Command.ResponseError(ex.Message));
 										// if command packet corupted, NetworkStream position is no longer accurate
