@@ -455,18 +455,18 @@ namespace VelroVel.WRC.WRCServer.Communication
 
 		private static Command GetCurrentTrackInfoCommand(Command command)
 		{
+			int currPosition = 0;
 			int totalLength = 0;
-			int currLength = 0;
 
 			// Both queries must succeed. The reply is 8 bytes: bytes 0-3 hold the result for
 			// parameter 0 and bytes 4-7 the result for parameter 1.
-			if (Winamp.SendIpc(IpcConstants.IPC_GETOUTPUTTIME, 0, ref totalLength) &&
-				Winamp.SendIpc(IpcConstants.IPC_GETOUTPUTTIME, 1, ref currLength))
+			if (Winamp.SendIpc(IpcConstants.IPC_GETOUTPUTTIME, 0, ref currPosition) &&
+				Winamp.SendIpc(IpcConstants.IPC_GETOUTPUTTIME, 1, ref totalLength))
 			{
 				byte[] response = new byte[8];
 
-				BitConverter.GetBytes(totalLength).CopyTo(response, 0);
-				BitConverter.GetBytes(currLength).CopyTo(response, 4);
+				BitConverter.GetBytes(currPosition).CopyTo(response, 0);
+				BitConverter.GetBytes(totalLength).CopyTo(response, 4);
 
 				return Command.ResponseOk(response);
 			}
