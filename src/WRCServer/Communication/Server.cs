@@ -377,7 +377,7 @@ namespace VelroVel.WRC.WRCServer.Communication
 		/// </summary>
 		public bool GetBoolData()
 		{
-			return (data[0] == 1) ? true : false;
+			return data[0] == 1;
 		}
 		/// <summary>
 		/// Return true if it's response

@@ -70,11 +70,9 @@ namespace VelroVel.WRC.WRCServer.Data
 				if (value == null)
 					return;
 
-				PlaylistCollectionEntry[] srcData = value;
-					
 				_items.Clear();
 
-				foreach (PlaylistCollectionEntry pce in srcData)
+				foreach (PlaylistCollectionEntry pce in value)
 					_items.Add(pce);
 			}
 		}
